@@ -93,8 +93,9 @@ public class CoreTests
             staging = transaction.StagingDirectory;
             File.WriteAllText(transaction.GetStagingPath("a.txt"), "new");
             File.WriteAllText(transaction.GetStagingPath("b.tar.gz"), "gz");
-            Directory.CreateDirectory(Path.Combine(transaction.GetStagingPath("folder"), "inner"));
-            File.WriteAllText(Path.Combine(transaction.GetStagingPath("folder"), "inner", "c.txt"), "c");
+            var folder = transaction.GetStagingPath("folder");
+            Directory.CreateDirectory(Path.Combine(folder, "inner"));
+            File.WriteAllText(Path.Combine(folder, "inner", "c.txt"), "c");
             committed = transaction.CommitTo(destination);
         }
 

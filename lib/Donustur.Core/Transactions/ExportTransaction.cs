@@ -15,8 +15,11 @@ public sealed class ExportTransaction : IDisposable
 
     public string StagingDirectory { get; }
 
-    /// <summary>A path inside the staging folder for an output with this name.</summary>
-    public string GetStagingPath(string fileName) => Path.Combine(StagingDirectory, fileName);
+    /// <summary>
+    /// A free path inside the staging folder for an output with this name, so two inputs that
+    /// give the same output name ("a.png" and "a.jpg" to WEBP) both keep their result.
+    /// </summary>
+    public string GetStagingPath(string fileName) => GetFreePath(StagingDirectory, fileName);
 
     /// <summary>Moves every staged item into the folder under a free name and returns their final paths.</summary>
     public IReadOnlyList<string> CommitTo(string destinationFolder)
