@@ -3,7 +3,9 @@ using Donustur.Core.Services;
 using Donustur.Core.Transactions;
 using Donustur.Core.Utils;
 using Donustur.Engine.Archives;
+using Donustur.Engine.Documents;
 using Donustur.Engine.Images;
+using Donustur.Engine.Media;
 using Donustur.Engine.Pdf;
 using Donustur.Engine.Qr;
 using ImageMagick;
@@ -98,7 +100,7 @@ public sealed class ConversionDispatcher
         }
     }
 
-    private static Task RunActionAsync(ConversionTask task, AppPreferences preferences, ExportTransaction transaction, IProgress<double>? progress, CancellationToken ct)
+    private static async Task RunActionAsync(ConversionTask task, AppPreferences preferences, ExportTransaction transaction, IProgress<double>? progress, CancellationToken ct)
     {
         var inputs = task.InputFiles;
         int quality = task.Options.ImageQuality;
@@ -106,13 +108,13 @@ public sealed class ConversionDispatcher
         switch (task.TargetActionId)
         {
             case "img_png":
-                ForEachInput(inputs, progress, ct, input => ImageEngine.Convert(input, MagickFormat.Png, ".png", quality, transaction));
+                await ForEachInputAsync(inputs, progress, ct, input => ImageEngine.Convert(input, MagickFormat.Png, ".png", quality, transaction));
                 break;
             case "img_jpg":
-                ForEachInput(inputs, progress, ct, input => ImageEngine.Convert(input, MagickFormat.Jpeg, ".jpg", quality, transaction));
+                await ForEachInputAsync(inputs, progress, ct, input => ImageEngine.Convert(input, MagickFormat.Jpeg, ".jpg", quality, transaction));
                 break;
             case "img_webp":
-                ForEachInput(inputs, progress, ct, input => ImageEngine.Convert(input, MagickFormat.WebP, ".webp", quality, transaction));
+                await ForEachInputAsync(inputs, progress, ct, input => ImageEngine.Convert(input, MagickFormat.WebP, ".webp", quality, transaction));
                 break;
             case "pdf_merge":
                 PdfEngine.Merge(inputs, transaction.GetStagingPath(Path.GetFileNameWithoutExtension(inputs[0]) + " - Birleştirilmiş.pdf"), ct);
@@ -120,7 +122,7 @@ public sealed class ConversionDispatcher
             case "qr_read":
                 var qr = new QrEngine();
                 var texts = new List<string>();
-                ForEachInput(inputs, progress, ct, input => texts.Add(qr.ReadQrCode(input)));
+                await ForEachInputAsync(inputs, progress, ct, input => texts.Add(qr.ReadQrCode(input)));
                 texts.RemoveAll(string.IsNullOrWhiteSpace);
                 if (texts.Count == 0) throw new InvalidOperationException("Seçilen dosyalarda okunabilir bir QR kod bulunamadı.");
                 task.CurrentStatusMessage = string.Join(Environment.NewLine, texts);
@@ -132,24 +134,46 @@ public sealed class ConversionDispatcher
                 archives.CreateArchive(inputs, transaction.GetStagingPath(ArchiveName(inputs) + ".tar.gz"), ArchiveType.Tar, CompressionType.GZip, ct);
                 break;
             case "extract":
-                ForEachInput(inputs, progress, ct, input => archives.Extract(input, transaction.GetStagingPath(ArchiveEngine.GetArchiveStem(input)), ct));
+                await ForEachInputAsync(inputs, progress, ct, input => archives.ExtractAsync(input, transaction.GetStagingPath(ArchiveEngine.GetArchiveStem(input)), ct));
+                break;
+            case "vid_mp4":
+            case "media_mp3":
+            case "aud_wav":
+                var media = new MediaEngine(preferences.CustomFfmpegPath);
+                await ForEachInputAsync(inputs, progress, ct, input => media.ConvertAsync(input, task.TargetActionId, transaction, ct));
+                break;
+            case "md_docx":
+            case "md_html":
+            case "md_pdf":
+                var pandoc = new PandocEngine(preferences.CustomPandocPath);
+                await ForEachInputAsync(inputs, progress, ct, input => pandoc.ConvertAsync(input, task.TargetActionId[3..], transaction, ct));
+                break;
+            case "doc_pdf":
+                var office = new OfficeDocumentEngine(preferences.CustomLibreOfficePath, preferences.CustomPandocPath);
+                await ForEachInputAsync(inputs, progress, ct, input => office.ConvertToPdfAsync(input, transaction, ct));
                 break;
             default:
                 throw new NotSupportedException($"Bilinmeyen dönüştürme işlemi: {task.TargetActionId}");
         }
-        return Task.CompletedTask;
     }
 
     /// <summary>Runs the step for each input in turn, checking for a cancel between them and reporting up to 95%.</summary>
-    private static void ForEachInput(IReadOnlyList<string> inputs, IProgress<double>? progress, CancellationToken ct, Action<string> step)
+    private static async Task ForEachInputAsync(IReadOnlyList<string> inputs, IProgress<double>? progress, CancellationToken ct, Func<string, Task> step)
     {
         for (int i = 0; i < inputs.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
-            step(inputs[i]);
+            await step(inputs[i]);
             progress?.Report(95.0 * (i + 1) / inputs.Count);
         }
     }
+
+    private static Task ForEachInputAsync(IReadOnlyList<string> inputs, IProgress<double>? progress, CancellationToken ct, Action<string> step) =>
+        ForEachInputAsync(inputs, progress, ct, input =>
+        {
+            step(input);
+            return Task.CompletedTask;
+        });
 
     /// <summary>One item gives its own name; several give "Arşiv".</summary>
     private static string ArchiveName(IReadOnlyList<string> inputs) =>

@@ -1,13 +1,18 @@
+using Donustur.Engine.Services;
 using SharpCompress.Archives;
 using SharpCompress.Common;
 using SharpCompress.Readers;
 using SharpCompress.Writers;
+using SharpCompress.Writers.Zip;
 
 namespace Donustur.Engine.Archives;
 
 /// <summary>zip, tar_gz and extract.</summary>
 public sealed class ArchiveEngine
 {
+    /// <summary>7z.exe in Program Files\7-Zip, or 7z on PATH; null when neither is there.</summary>
+    public static string? Resolve7ZipPath() => ExternalTools.FindExecutable("7z", null, ExternalTools.ProgramFolders("7-Zip"));
+
     /// <summary>
     /// Packs files under their own names and folders under their own name as the top entry, so
     /// extracting gives back what was selected.
@@ -15,7 +20,9 @@ public sealed class ArchiveEngine
     public void CreateArchive(IReadOnlyList<string> inputs, string outputPath, ArchiveType type, CompressionType compression, CancellationToken ct)
     {
         using var stream = File.Create(outputPath);
-        using var writer = WriterFactory.Open(stream, type, new WriterOptions(compression));
+        // Without a forced UTF-8 the zip entries lack the UTF-8 flag, and Explorer garbles Turkish names.
+        var encoding = new ArchiveEncoding { Default = System.Text.Encoding.UTF8, Forced = System.Text.Encoding.UTF8 };
+        using var writer = WriterFactory.Open(stream, type, new WriterOptions(compression) { ArchiveEncoding = encoding });
         foreach (var input in inputs)
         {
             ct.ThrowIfCancellationRequested();
@@ -35,15 +42,24 @@ public sealed class ArchiveEngine
                 if (File.Exists(entry))
                     writer.Write(entryPath, entry);
                 else if (!Directory.EnumerateFileSystemEntries(entry).Any())
-                    writer.WriteDirectory(entryPath);
+                    WriteEmptyDirectory(writer, entryPath);
             }
         }
     }
 
-    /// <summary>Extracts into a new folder named after the archive inside the given folder, and returns it.</summary>
-    public string Extract(string archivePath, string folderPath, CancellationToken ct)
+    /// <summary>Extracts into the given folder, through 7-Zip when it is found, else SharpCompress.</summary>
+    public async Task ExtractAsync(string archivePath, string folderPath, CancellationToken ct)
     {
         Directory.CreateDirectory(folderPath);
+        var sevenZip = Resolve7ZipPath();
+        // 7-Zip opens only the gzip layer of a .tar.gz and would leave the .tar behind.
+        bool tarGz = archivePath.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase) || archivePath.EndsWith(".tgz", StringComparison.OrdinalIgnoreCase);
+        if (sevenZip != null && !tarGz)
+        {
+            await ExternalTools.RunAsync(sevenZip, new[] { "x", Path.GetFullPath(archivePath), "-o" + folderPath, "-y" }, ct);
+            return;
+        }
+
         var options = new ExtractionOptions { ExtractFullPath = true, Overwrite = true };
         if (string.Equals(Path.GetExtension(archivePath), ".7z", StringComparison.OrdinalIgnoreCase))
         {
@@ -58,7 +74,18 @@ public sealed class ArchiveEngine
             using var reader = ReaderFactory.Open(archivePath, null);
             WriteAll(reader, folderPath, options, ct);
         }
-        return folderPath;
+    }
+
+    /// <summary>
+    /// The zip writer's own directory entry claims deflate in its local header and stored in the
+    /// central one, which 7-Zip rejects; a stored entry ending in "/" is a plain folder entry.
+    /// </summary>
+    private static void WriteEmptyDirectory(IWriter writer, string entryPath)
+    {
+        if (writer is ZipWriter zip)
+            zip.Write(entryPath + "/", Stream.Null, new ZipWriterEntryOptions { CompressionType = CompressionType.None });
+        else
+            writer.WriteDirectory(entryPath);
     }
 
     /// <summary>"photos.zip" and "photos.tar.gz" both give "photos".</summary>
