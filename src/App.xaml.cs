@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using System.ComponentModel; using System.Collections; using System.Collections.Generic; using System.Windows; using System.Windows.Threading; using Microsoft.Win32; using Donustur.Core.Models; using Donustur.Core.Services; using Donustur.Engine; using Donustur.UI.ViewModels; using Donustur.UI.Services; using Donustur.UI.Windows; using System.Windows.Controls; using System.Windows.Threading;
+using System.ComponentModel; using System.Collections; using System.Collections.Generic; using System.Windows; using System.Windows.Threading; using Microsoft.Win32; using Donustur.Core.Models; using Donustur.Core.Services; using Donustur.Engine; using Donustur.UI.Services; using Donustur.UI.Windows; using System.Windows.Controls; using System.Windows.Threading;
 
 namespace Donustur.UI;
 
@@ -75,9 +75,9 @@ public partial class App : Application
 
         // 4. Sistem Tepsisinin Asılması
         _trayHost = new TrayHost(_preferencesStore, 
-           onShowClicked: BringMainWindowToFront,
-           onSettingsClicked: OpenSettingsWindow,
-           onExitClicked: ExitApplication);
+           openMainWindow: BringMainWindowToFront,
+           openSettings: OpenSettingsWindow,
+           exitApp: ExitApplication);
         
         // Tepsi durumunu her tercih değişikliğinde güncelliyoruz
         _preferencesStore.Changed += (p) => _trayHost.UpdateStatus();
@@ -142,7 +142,7 @@ public partial class App : Application
         // on it, so a cancel after this point has no effect.
         using var cts = new System.Threading.CancellationTokenSource();
         
-        var toast = new ProgressToastWindow($"{choice.DisplayName} Dönüştürülüyor...", onCancel: () => cts.Cancel());
+        var toast = new ProgressToastWindow($"{choice.DisplayName} Dönüştürülüyor...", onCancelRequested: () => cts.Cancel());
         toast.Show();
 
         // Progress captures the UI context it was created on, so the popup is updated on the UI
