@@ -59,6 +59,8 @@ public sealed class ConversionDispatcher
             }
         }
 
+        // Measuring a large folder takes a while, and the caller is usually the UI thread.
+        var (originalBytes, outputBytes) = await Task.Run(() => (FileUtils.CalculateTotalBytes(task.InputFiles), FileUtils.CalculateTotalBytes(outputs)));
         _historyStore.Add(new HistoryEntry
         {
             Title = task.InputFiles.Count switch
@@ -69,8 +71,8 @@ public sealed class ConversionDispatcher
             },
             FormatSummary = FormatSummary(task),
             OutputFiles = outputs,
-            OriginalSizeBytes = FileUtils.CalculateTotalBytes(task.InputFiles),
-            OutputSizeBytes = FileUtils.CalculateTotalBytes(outputs),
+            OriginalSizeBytes = originalBytes,
+            OutputSizeBytes = outputBytes,
             Timestamp = DateTime.Now,
             Success = error == null,
             ErrorMessage = error

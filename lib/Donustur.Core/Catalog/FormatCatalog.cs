@@ -8,13 +8,13 @@ namespace Donustur.Core.Catalog;
 /// </summary>
 public static class FormatCatalog
 {
-    public static readonly IReadOnlySet<string> ImageExtensions = Set("png", "jpg", "jpeg", "webp", "bmp", "gif", "tiff", "tif");
-    public static readonly IReadOnlySet<string> PdfExtensions = Set("pdf");
-    public static readonly IReadOnlySet<string> OfficeExtensions = Set("doc", "docx", "odt", "rtf", "txt", "html", "htm", "ppt", "pptx", "odp", "xls", "xlsx", "ods");
-    public static readonly IReadOnlySet<string> MarkupExtensions = Set("md", "markdown", "tex");
-    public static readonly IReadOnlySet<string> VideoExtensions = Set("mp4", "mkv", "avi", "mov", "webm", "wmv", "flv");
-    public static readonly IReadOnlySet<string> AudioExtensions = Set("mp3", "wav", "flac", "ogg", "m4a", "aac", "wma");
-    public static readonly IReadOnlySet<string> ArchiveExtensions = Set("zip", "7z", "rar", "tar", "gz", "tgz");
+    private static readonly IReadOnlySet<string> ImageExtensions = Set("png", "jpg", "jpeg", "webp", "bmp", "gif", "tiff", "tif");
+    private static readonly IReadOnlySet<string> PdfExtensions = Set("pdf");
+    private static readonly IReadOnlySet<string> OfficeExtensions = Set("doc", "docx", "odt", "rtf", "txt", "html", "htm", "ppt", "pptx", "odp", "xls", "xlsx", "ods");
+    private static readonly IReadOnlySet<string> MarkupExtensions = Set("md", "markdown", "tex");
+    private static readonly IReadOnlySet<string> VideoExtensions = Set("mp4", "mkv", "avi", "mov", "webm", "wmv", "flv");
+    private static readonly IReadOnlySet<string> AudioExtensions = Set("mp3", "wav", "flac", "ogg", "m4a", "aac", "wma");
+    private static readonly IReadOnlySet<string> ArchiveExtensions = Set("zip", "7z", "rar", "tar", "gz", "tgz");
 
     /// <summary>A null extension set means anything, folders included.</summary>
     private static readonly (ToolChoice Choice, IReadOnlySet<string>? Extensions)[] Entries =
