@@ -1,3 +1,4 @@
+using Donustur.Core.Catalog;
 using Donustur.Core.Models;
 using Donustur.Core.Services;
 using Donustur.Core.Transactions;
@@ -190,7 +191,7 @@ public sealed class ConversionDispatcher
     private static string FormatSummary(ConversionTask task)
     {
         var sources = task.InputFiles
-            .Select(p => Directory.Exists(p) ? "KLASÖR" : Path.GetExtension(p).TrimStart('.').ToUpperInvariant())
+            .Select(p => Directory.Exists(p) ? "KLASÖR" : FormatCatalog.GetExtension(p).ToUpperInvariant())
             .Where(s => s.Length > 0)
             .Distinct()
             .Take(3);

@@ -1,3 +1,4 @@
+using Donustur.Core.Catalog;
 using Donustur.Engine.Services;
 using SharpCompress.Archives;
 using SharpCompress.Common;
@@ -61,7 +62,7 @@ public sealed class ArchiveEngine
         }
 
         var options = new ExtractionOptions { ExtractFullPath = true, Overwrite = true };
-        if (string.Equals(Path.GetExtension(archivePath), ".7z", StringComparison.OrdinalIgnoreCase))
+        if (FormatCatalog.GetExtension(archivePath) == "7z")
         {
             // 7z can only be read through the archive API; the reader streams everything else,
             // and unlike the archive API it sees through the gzip layer of a .tar.gz.

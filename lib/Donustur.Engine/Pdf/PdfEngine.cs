@@ -1,3 +1,4 @@
+using Donustur.Core.Catalog;
 using Donustur.Engine.Images;
 using ImageMagick;
 using UglyToad.PdfPig;
@@ -19,7 +20,7 @@ public static class PdfEngine
             foreach (var input in inputs)
             {
                 ct.ThrowIfCancellationRequested();
-                if (string.Equals(Path.GetExtension(input), ".pdf", StringComparison.OrdinalIgnoreCase))
+                if (FormatCatalog.GetExtension(input) == "pdf")
                 {
                     var document = PdfDocument.Open(input);
                     sources.Add(document);

@@ -1,3 +1,4 @@
+using Donustur.Core.Catalog;
 using Donustur.Core.Transactions;
 using Donustur.Engine.Images;
 using ImageMagick;
@@ -36,7 +37,7 @@ public sealed class QrEngine
     /// <summary>The text of the first code found, or blank when there is none.</summary>
     public string ReadQrCode(string path)
     {
-        if (!string.Equals(Path.GetExtension(path), ".pdf", StringComparison.OrdinalIgnoreCase))
+        if (FormatCatalog.GetExtension(path) != "pdf")
         {
             using var image = new MagickImage(path);
             return Decode(image) ?? string.Empty;
