@@ -94,6 +94,7 @@ public class DispatcherTests : IDisposable
         var extracted = unpacked.OutputFiles.Single();
         Assert.Equal("Arşiv", Path.GetFileName(extracted));
         Assert.Equal(Tree(source), Tree(extracted));
+        Assert.True(Directory.Exists(Path.Combine(extracted, "klasör", "boş")));
         Assert.Equal("gama", File.ReadAllText(Path.Combine(extracted, "klasör", "iç", "c.txt")));
     }
 

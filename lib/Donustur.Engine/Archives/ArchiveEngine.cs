@@ -23,13 +23,18 @@ public sealed class ArchiveEngine
         using var stream = File.Create(outputPath);
         // Without a forced UTF-8 the zip entries lack the UTF-8 flag, and Explorer garbles Turkish names.
         var encoding = new ArchiveEncoding { Default = System.Text.Encoding.UTF8, Forced = System.Text.Encoding.UTF8 };
-        using var writer = WriterFactory.Open(stream, type, new WriterOptions(compression) { ArchiveEncoding = encoding });
+        var options = new WriterOptions(compression) { ArchiveEncoding = encoding };
+        // The zip writer's folder entry claims the writer's method in its local header and stored in the
+        // central one, which 7-Zip rejects; so a zip stores by default and each file asks for the compression.
+        if (type == ArchiveType.Zip)
+            options.CompressionType = CompressionType.None;
+        using var writer = WriterFactory.Open(stream, type, options);
         foreach (var input in inputs)
         {
             ct.ThrowIfCancellationRequested();
             if (File.Exists(input))
             {
-                writer.Write(Path.GetFileName(input), input);
+                WriteFile(writer, Path.GetFileName(input), input, compression);
                 continue;
             }
 
@@ -41,9 +46,9 @@ public sealed class ArchiveEngine
                 var relative = Path.GetRelativePath(root, entry).Replace('\\', '/');
                 var entryPath = relative == "." ? top : top + "/" + relative;
                 if (File.Exists(entry))
-                    writer.Write(entryPath, entry);
+                    WriteFile(writer, entryPath, entry, compression);
                 else if (!Directory.EnumerateFileSystemEntries(entry).Any())
-                    WriteEmptyDirectory(writer, entryPath);
+                    writer.WriteDirectory(entryPath);
             }
         }
     }
@@ -77,16 +82,15 @@ public sealed class ArchiveEngine
         }
     }
 
-    /// <summary>
-    /// The zip writer's own directory entry claims deflate in its local header and stored in the
-    /// central one, which 7-Zip rejects; a stored entry ending in "/" is a plain folder entry.
-    /// </summary>
-    private static void WriteEmptyDirectory(IWriter writer, string entryPath)
+    private static void WriteFile(IWriter writer, string entryPath, string filePath, CompressionType compression)
     {
-        if (writer is ZipWriter zip)
-            zip.Write(entryPath + "/", Stream.Null, new ZipWriterEntryOptions { CompressionType = CompressionType.None });
-        else
-            writer.WriteDirectory(entryPath);
+        if (writer is not ZipWriter zip)
+        {
+            writer.Write(entryPath, filePath);
+            return;
+        }
+        using var source = File.OpenRead(filePath);
+        zip.Write(entryPath, source, new ZipWriterEntryOptions { CompressionType = compression, ModificationDateTime = File.GetLastWriteTime(filePath) });
     }
 
     /// <summary>"photos.zip" and "photos.tar.gz" both give "photos".</summary>
