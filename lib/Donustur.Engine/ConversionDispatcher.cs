@@ -83,13 +83,11 @@ public sealed class ConversionDispatcher
 
     /// <summary>
     /// SameAsSource: the first input's folder; Desktop: the desktop; Custom: the custom folder,
-    /// created when missing. No input (qr_generate) or a blank custom folder gives the desktop.
+    /// created when missing. A blank custom folder, or SameAsSource with no input (qr_generate), gives the desktop.
     /// </summary>
     public static string ResolveDestinationFolder(ConversionTask task, AppPreferences preferences)
     {
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-        if (task.InputFiles.Count == 0) return desktop;
-
         switch (preferences.OutputDirectoryMode)
         {
             case "Desktop":
@@ -98,6 +96,7 @@ public sealed class ConversionDispatcher
                 if (string.IsNullOrWhiteSpace(preferences.CustomOutputDirectory)) return desktop;
                 return Directory.CreateDirectory(preferences.CustomOutputDirectory).FullName;
             default:
+                if (task.InputFiles.Count == 0) return desktop;
                 var first = Path.GetFullPath(task.InputFiles[0]).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 return Path.GetDirectoryName(first) ?? desktop;
         }

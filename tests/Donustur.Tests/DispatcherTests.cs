@@ -173,6 +173,8 @@ public class DispatcherTests : IDisposable
         Assert.Equal(custom, ConversionDispatcher.ResolveDestinationFolder(task, new AppPreferences { OutputDirectoryMode = "Custom", CustomOutputDirectory = custom }));
         Assert.True(Directory.Exists(custom));
         Assert.Equal(desktop, ConversionDispatcher.ResolveDestinationFolder(task, new AppPreferences { OutputDirectoryMode = "Custom", CustomOutputDirectory = " " }));
-        Assert.Equal(desktop, ConversionDispatcher.ResolveDestinationFolder(new ConversionTask { TargetActionId = "qr_generate" }, new AppPreferences()));
+        var qr = new ConversionTask { TargetActionId = "qr_generate" };
+        Assert.Equal(custom, ConversionDispatcher.ResolveDestinationFolder(qr, new AppPreferences { OutputDirectoryMode = "Custom", CustomOutputDirectory = custom }));
+        Assert.Equal(desktop, ConversionDispatcher.ResolveDestinationFolder(qr, new AppPreferences()));
     }
 }
