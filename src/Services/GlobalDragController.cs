@@ -14,8 +14,8 @@ namespace Donustur.UI.Services;
 /// <summary>
 /// Watches for a left-button drag made anywhere with the configured modifier key held and opens a
 /// topmost, transparent overlay with the radial wheel under the cursor. Dropping files on a segment
-/// hands that choice and the files to the callback; leaving, releasing, or dropping on the hub
-/// closes the overlay with nothing done.
+/// hands that choice and the files to the callback; leaving, releasing with no files over it, or
+/// dropping on the hub closes the overlay with nothing done.
 /// </summary>
 public sealed class GlobalDragController : IDisposable
 {
@@ -62,7 +62,8 @@ public sealed class GlobalDragController : IDisposable
         {
             _pressPoint = null;
             _pressHandled = false;
-            CloseOverlay();
+            // Files released over the wheel leave the button up before their Drop arrives, which closes it then.
+            if (_files.Count == 0) CloseOverlay();
             return;
         }
         if (_overlay != null || _pressHandled) return;
