@@ -120,6 +120,7 @@ public partial class ProgressToastWindow : Window
                 try { System.Windows.Clipboard.SetText(decodedText); } catch { }
                 StatusText.Text = $"QR: {decodedText} (Panoya kopyalandı)";
                 CopyTextButton.Visibility = Visibility.Visible;
+                ActionPanel.Visibility = Visibility.Visible;
             }
             else
             {
@@ -136,6 +137,8 @@ public partial class ProgressToastWindow : Window
                 _firstOutputFile = outputFiles[0];
                 ActionPanel.Visibility = Visibility.Visible;
             }
+            else
+                OpenFolderButton.Visibility = Visibility.Collapsed;
             // Completion and failure both close the toast 5.5 seconds later unless the user closes
             // it first.
             _autoCloseTimer.Start();
@@ -155,6 +158,7 @@ public partial class ProgressToastWindow : Window
                     try { System.Windows.Clipboard.SetText(decodedText); } catch { }
                     StatusText.Text = $"QR: {decodedText} (Panoya kopyalandı)";
                     CopyTextButton.Visibility = Visibility.Visible;
+                    ActionPanel.Visibility = Visibility.Visible;
                 }
                 else
                 {
@@ -168,6 +172,8 @@ public partial class ProgressToastWindow : Window
                     _firstOutputFile = outputFiles[0];
                     ActionPanel.Visibility = Visibility.Visible;
                 }
+                else
+                    OpenFolderButton.Visibility = Visibility.Collapsed;
                 _autoCloseTimer.Start();
             });
         }
