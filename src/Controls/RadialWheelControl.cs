@@ -339,6 +339,17 @@ public sealed class RadialWheelControl : System.Windows.Controls.Control
         double innerR, double outerR,
         double startAngleDeg, double sweepAngleDeg)
     {
+        // A lone choice sweeps the full 360°, where each arc would end on its own start point and
+        // be dropped, so the whole ring is drawn as the outer circle less the inner one.
+        if (sweepAngleDeg >= 360)
+        {
+            var ring = new System.Windows.Media.GeometryGroup { FillRule = System.Windows.Media.FillRule.EvenOdd };
+            ring.Children.Add(new System.Windows.Media.EllipseGeometry(new System.Windows.Point(centerX, centerY), outerR, outerR));
+            ring.Children.Add(new System.Windows.Media.EllipseGeometry(new System.Windows.Point(centerX, centerY), innerR, innerR));
+            ring.Freeze();
+            return ring;
+        }
+
         double endAngleDeg = startAngleDeg + sweepAngleDeg;
 
         var pInnerStart = WheelMath.GetPointOnCircle(centerX, centerY, innerR, startAngleDeg);
