@@ -483,6 +483,9 @@ namespace Donustur.UI
             // Both a non-empty selection and a chosen tool are required; otherwise the click does
             // nothing.
             if (_selectedFiles.Count == 0 || _selectedTool == null) return;
+            // The progress and success messages use this copy, because clearing or changing the
+            // selection while the run awaits resets _selectedTool.
+            var tool = _selectedTool;
 
             // The previous source is disposed before it is replaced, so each run has its own token
             // and cancelling one run cannot affect the next.
@@ -499,7 +502,7 @@ namespace Donustur.UI
             var progress = new Progress<double>(val =>
             {
                 MainProgressBar.Value = val;
-                CurrentTaskStatusLabel.Text = $"{_selectedTool.DisplayName} işleniyor (%{val:F0})...";
+                CurrentTaskStatusLabel.Text = $"{tool.DisplayName} işleniyor (%{val:F0})...";
             });
 
             var task = new ConversionTask
@@ -535,7 +538,7 @@ namespace Donustur.UI
                 }
                 else
                 {
-                    FooterStatusLabel.Text = $"✓ {_selectedTool.DisplayName} işlemi tamamlandı ({result.OutputFiles.Count} öğe hazırlandı).";
+                    FooterStatusLabel.Text = $"✓ {tool.DisplayName} işlemi tamamlandı ({result.OutputFiles.Count} öğe hazırlandı).";
                 }
 
                 if (_preferencesStore.Current.SoundEffectsEnabled)
