@@ -17,7 +17,11 @@ namespace Donustur.UI.Services;
 /// </summary>
 public sealed class SingleInstance : IDisposable
 {
-    private const string PipeName = "LDConverter_App_Pipe";
+    /// <summary>
+    /// The session id scopes the pipe like the mutex below, so another signed-in user's copy
+    /// serves and reaches its own pipe.
+    /// </summary>
+    private static readonly string PipeName = "LDConverter_App_Pipe_" + System.Diagnostics.Process.GetCurrentProcess().SessionId;
     /// <summary>
     /// The "Local\\" prefix scopes the mutex to the current session, so another signed-in user can
     /// run their own copy.
