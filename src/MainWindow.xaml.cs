@@ -530,10 +530,11 @@ namespace Donustur.UI
                 if (task.TargetActionId == "qr_read" && !string.IsNullOrWhiteSpace(task.CurrentStatusMessage))
                 {
                     // The clipboard can be held open by another process, and SetText then throws.
-                    // Copying is only a convenience, so the failure is ignored.
-                    try { Clipboard.SetText(task.CurrentStatusMessage); } catch { }
-                    FooterStatusLabel.Text = $"✓ QR Okundu (Panoya kopyalandı): {task.CurrentStatusMessage}";
-                    MessageBox.Show($"Okunan QR Kod İçeriği (Panoya kopyalandı):\n\n{task.CurrentStatusMessage}",
+                    // Copying is only a convenience, so the failure only drops the copied note.
+                    string copiedNote = " (Panoya kopyalandı)";
+                    try { Clipboard.SetText(task.CurrentStatusMessage); } catch { copiedNote = ""; }
+                    FooterStatusLabel.Text = $"✓ QR Okundu{copiedNote}: {task.CurrentStatusMessage}";
+                    MessageBox.Show($"Okunan QR Kod İçeriği{copiedNote}:\n\n{task.CurrentStatusMessage}",
                                     "QR Kod Sonucu", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
@@ -833,11 +834,12 @@ namespace Donustur.UI
                         // it to "✓ Kopyalandı".
                         CopyDecodedQrButton.Content = "Metni Kopyala";
 
-                        try { Clipboard.SetText(result); } catch { }
+                        string copiedNote = " ve panoya kopyalandı";
+                        try { Clipboard.SetText(result); } catch { copiedNote = ""; }
 
                         if (_preferencesStore.Current.SoundEffectsEnabled) SoundFeedback.PlaySuccess();
 
-                        FooterStatusLabel.Text = $"✓ QR Kod okundu ve panoya kopyalandı: {result}";
+                        FooterStatusLabel.Text = $"✓ QR Kod okundu{copiedNote}: {result}";
                     }
                     else
                     {

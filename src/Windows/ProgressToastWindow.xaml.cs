@@ -115,10 +115,11 @@ public partial class ProgressToastWindow : Window
             if (!string.IsNullOrWhiteSpace(decodedText))
             {
                 _copiedPayload = decodedText;
-                // Clipboard access can fail while another process holds it; the status still
-                // claims it was copied, and the button allows a retry.
-                try { System.Windows.Clipboard.SetText(decodedText); } catch { }
-                StatusText.Text = $"QR: {decodedText} (Panoya kopyalandı)";
+                // Clipboard access can fail while another process holds it; the status then drops
+                // the copied note, and the button allows a retry.
+                string copiedNote = " (Panoya kopyalandı)";
+                try { System.Windows.Clipboard.SetText(decodedText); } catch { copiedNote = ""; }
+                StatusText.Text = $"QR: {decodedText}{copiedNote}";
                 CopyTextButton.Visibility = Visibility.Visible;
                 ActionPanel.Visibility = Visibility.Visible;
             }
@@ -155,8 +156,9 @@ public partial class ProgressToastWindow : Window
                 if (!string.IsNullOrWhiteSpace(decodedText))
                 {
                     _copiedPayload = decodedText;
-                    try { System.Windows.Clipboard.SetText(decodedText); } catch { }
-                    StatusText.Text = $"QR: {decodedText} (Panoya kopyalandı)";
+                    string copiedNote = " (Panoya kopyalandı)";
+                    try { System.Windows.Clipboard.SetText(decodedText); } catch { copiedNote = ""; }
+                    StatusText.Text = $"QR: {decodedText}{copiedNote}";
                     CopyTextButton.Visibility = Visibility.Visible;
                     ActionPanel.Visibility = Visibility.Visible;
                 }
